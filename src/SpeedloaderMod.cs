@@ -9,6 +9,8 @@ using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppHurricaneVR.Framework.Weapons.Guns;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
+[assembly: MelonInfo(typeof(Speedloader.SpeedloaderMod), "Speedloader", "1.0.0", "Speedloader")]
+
 #pragma warning disable CS8600, CS8601, CS8602, CS8603, CS8618, IL2CPPMethodCalls
 
 namespace Speedloader

@@ -7,8 +7,6 @@ using HarmonyLib;
 using Il2Cpp;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppHurricaneVR.Framework.Core;
-using Il2CppHurricaneVR.Framework.Core.Player;
-using Il2CppHurricaneVR.Framework.Shared.Utilities;
 
 namespace Speedloader
 {
