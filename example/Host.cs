@@ -62,7 +62,7 @@ public static class Host
         var gun = new GameObject(name);
         gun.AddComponent<RevolverManager>();
         gun.AddComponent<HVRGrabbable>();
-        var ammo = Chambers<RevolverAmmo>(gun, "Cylinder", caliber, chambers, spacing);
+        var ammo = AddChambers<RevolverAmmo>(gun, "Cylinder", caliber, chambers, spacing);
         ammo.cylinderCapacity = chambers;
         return ammo;
     }
@@ -72,10 +72,10 @@ public static class Host
         var gun = new GameObject(name);
         gun.AddComponent<BreakActionManager>();
         gun.AddComponent<HVRGrabbable>();
-        return Chambers<BreakActionAmmo>(gun, "Barrels", "12ga", 2, spacing);
+        return AddChambers<BreakActionAmmo>(gun, "Barrels", "12ga", 2, spacing);
     }
 
-    private static T Chambers<T>(GameObject gun, string name, string caliber, int count, float spacing) where T : ChamberedAmmo, new()
+    private static T AddChambers<T>(GameObject gun, string name, string caliber, int count, float spacing) where T : ChamberedAmmo, new()
     {
         var holder = new GameObject(name);
         holder.transform.SetParent(gun.transform);

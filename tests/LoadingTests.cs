@@ -80,7 +80,7 @@ namespace Speedloader.Tests
             cylinder.LoadingTriggerEntered(round, null);
 
             Assert.Same(round, Seated(cylinder)[2]);
-            Assert.All(cylinder.chamberDataArray.Length == 6 ? Enumerable.Range(0, 6) : null, i => Assert.True(cylinder.chamberDataArray[i].isLoaded && !cylinder.chamberDataArray[i].isFired));
+            Assert.All(Enumerable.Range(0, 6), i => Assert.True(cylinder.chamberDataArray[i].isLoaded && !cylinder.chamberDataArray[i].isFired));
             Assert.Equal(1, Buzzes);
 
             var barrels = Host.BreakAction("DoubleBarrel");
@@ -89,6 +89,9 @@ namespace Speedloader.Tests
             Host.Frame(0.3f);
             barrels.LoadingTriggerEntered(Host.Round("12ga"), null);
             Assert.All(Seated(barrels), Assert.NotNull);
+            var spare = Host.Revolver("Spare", ".38", 6);
+            spare.LoadingTriggerEntered(Host.Round(".38"), null);
+            Assert.All(Seated(spare), Assert.Null);
         }
 
         [Theory]
@@ -114,9 +117,12 @@ namespace Speedloader.Tests
             var round = Bundle(".38", cylinder);
             cylinder.LoadingTriggerEntered(round, null);
             Host.Frame(1f);
-            cylinder.LoadingTriggerEntered(Host.Round(".38"), null);
+            var spare = Host.Revolver("Spare", ".38", 6);
+            Host.Hand("OtherHand", spare);
+            spare.LoadingTriggerEntered(Host.Round(".38"), null);
 
             Assert.NotNull(Seated(cylinder)[5]);
+            Assert.NotNull(Seated(spare)[5]);
             Assert.Equal(0, Buzzes);
         }
 
