@@ -16,7 +16,7 @@ public static class Host
     public static MelonMod Mod { get; private set; }
 
     /// <summary>Starts the game anew: an empty scene, the mod loaded through its MelonInfo, then the first scene.</summary>
-    public static MelonMod Start()
+    public static void Start()
     {
         Mod?.HarmonyInstance.UnpatchAll(Mod.HarmonyInstance.Id);
         foreach (Transform t in Object.FindObjectsOfType<Transform>()) Object.Destroy(t.gameObject);
@@ -25,7 +25,6 @@ public static class Host
         Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
         Mod.OnInitializeMelon();
         Mod.OnSceneWasLoaded(1, "Range");
-        return Mod;
     }
 
     /// <summary>One engine frame: the clock moves on, every enabled AmmoBagMagazine updates, then the mod.</summary>
