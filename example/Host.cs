@@ -35,6 +35,14 @@ public static class Host
         Mod.OnUpdate();
     }
 
+    /// <summary>The hand takes the round out of the pouch: a frame before, the grab, and the grab's frame.</summary>
+    public static void Grab(HVRHandGrabber hand, RevolverBullet round)
+    {
+        Frame();
+        hand.GrabbedTarget = round.grabbable;
+        Frame();
+    }
+
     public static HVRHandGrabber Hand(string name, Component held = null)
     {
         var hand = new GameObject(name).AddComponent<HVRHandGrabber>();

@@ -24,9 +24,7 @@ Load(barrels, Host.Round("12ga"), barrels.LoadingTriggerEntered);
 void Load(ChamberedAmmo gun, RevolverBullet round, Action<RevolverBullet, UnityEngine.Collider> loadingTrigger)
 {
     Console.WriteLine($"{gun.transform.parent.name} before: {Host.Chambers(gun)}");
-    Host.Frame();
-    pouchHand.GrabbedTarget = round.grabbable;
-    Host.Frame();
+    Host.Grab(pouchHand, round);
     Console.WriteLine($"In the left hand: {1 + round.transform.childCount} round(s)");
     loadingTrigger(round, round.GetComponent<UnityEngine.Collider>());
     Host.Frame();

@@ -74,7 +74,7 @@ namespace Speedloader.Tests
         {
             var hand = Host.Hand("LeftHand");
             var round = Host.Round(".38");
-            Grab(hand, round);
+            Host.Grab(hand, round);
             var copies = Copies(round);
 
             var second = Host.Round(".38");
@@ -84,7 +84,7 @@ namespace Speedloader.Tests
 
             round.ammoBagMagazine.hasBeenGrabbed = false;
             Host.Frame(1f);
-            Grab(hand, round);
+            Host.Grab(hand, round);
             Assert.Equal(copies, Copies(round));
         }
 
@@ -114,7 +114,7 @@ namespace Speedloader.Tests
             var hand = Host.Hand("LeftHand");
             var round = Host.Round(".38");
             pull.GrabbedTarget = round.grabbable;
-            Grab(hand, round);
+            Host.Grab(hand, round);
             var clip = SpeedloaderMod.ActiveClips[round.GetInstanceID()];
             Assert.Null(clip.handGrabber);
 

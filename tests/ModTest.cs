@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Il2Cpp;
-using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using UnityEngine;
 using Xunit;
 
@@ -42,14 +41,6 @@ namespace Speedloader.Tests
 
         protected int Buzzes => Log.ToString().Split('\n').Count(line => line.Contains("buzzes"));
 
-        /// <summary>The hand takes the round out of the pouch: a frame before, the grab, and the grab's frame.</summary>
-        protected static void Grab(HVRHandGrabber hand, RevolverBullet round)
-        {
-            Host.Frame();
-            hand.GrabbedTarget = round.grabbable;
-            Host.Frame();
-        }
-
         protected static RevolverBullet[] Copies(RevolverBullet round) =>
             Enumerable.Range(0, round.transform.childCount).Select(i => round.transform.GetChild(i).GetComponent<RevolverBullet>()).ToArray();
 
@@ -61,7 +52,7 @@ namespace Speedloader.Tests
         {
             Host.Hand("RightHand", gunInHand);
             var round = Host.Round(caliber);
-            Grab(Host.Hand("LeftHand"), round);
+            Host.Grab(Host.Hand("LeftHand"), round);
             return round;
         }
     }
