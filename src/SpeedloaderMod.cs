@@ -423,9 +423,11 @@ namespace Speedloader
                     }
                 }
 
-                // The side-by-side shape sets only the first offset, placing one extra along local
-                // +X.
-                localOffsets[0] = new Vector3(geometricOffset, 0, 0);
+                // The side-by-side shape places the extras in a row along local +X, one spacing apart.
+                for (int i = 0; i < extraCount; i++)
+                {
+                    localOffsets[i] = new Vector3(geometricOffset * (i + 1), 0, 0);
+                }
             }
             else
             {
@@ -701,8 +703,8 @@ namespace Speedloader
             {
                 try
                 {
-                    // The hand is released only if it still holds something.
-                    if (grabber.GrabbedTarget != null)
+                    // The hand is released only if it still holds this round.
+                    if (grabber.GrabbedTarget != null && clipBullet != null && grabber.GrabbedTarget == clipBullet.grabbable)
                     {
                         grabber.ForceRelease();
                     }
@@ -904,7 +906,7 @@ namespace Speedloader
             {
                 try
                 {
-                    if (grabber.GrabbedTarget != null)
+                    if (grabber.GrabbedTarget != null && clipShell != null && grabber.GrabbedTarget == clipShell.grabbable)
                     {
                         grabber.ForceRelease();
                     }

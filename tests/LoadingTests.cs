@@ -1,5 +1,6 @@
 using System.Linq;
 using Il2Cpp;
+using Il2CppHurricaneVR.Framework.Core;
 using UnityEngine;
 using Xunit;
 
@@ -49,6 +50,28 @@ namespace Speedloader.Tests
             Assert.Equal(before, Seated(gun));
             Assert.Same(round.grabbable, hand.GrabbedTarget);
             Assert.All(Copies(round), copy => Assert.Contains(copy, SpeedloaderMod.ActiveClips[round.GetInstanceID()].extras));
+        }
+
+        [Theory]
+        [InlineData("Revolver")]
+        [InlineData("DoubleBarrel")]
+        public void BundleHandedToTheOtherHandLeavesTheGunInTheFirst(string gunName)
+        {
+            ChamberedAmmo gun = gunName == "Revolver" ? Host.Revolver(gunName, ".38", 6) : Host.BreakAction(gunName);
+            var gunGrip = gun.GetComponentInParent<HVRGrabbable>();
+            var left = Host.Hand("LeftHand");
+            var round = Host.Round(gun.caliber);
+            Host.Grab(left, round);
+            var right = Host.Hand("RightHand", round);
+            left.GrabbedTarget = gunGrip;
+            Host.Frame();
+
+            if (gun is RevolverAmmo cylinder) cylinder.LoadingTriggerEntered(round, null);
+            else ((BreakActionAmmo)gun).LoadingTriggerEntered(round, null);
+
+            Assert.Same(round, Seated(gun)[0]);
+            Assert.Null(right.GrabbedTarget);
+            Assert.Same(gunGrip, left.GrabbedTarget);
         }
 
         [Fact]
