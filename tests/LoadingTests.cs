@@ -59,9 +59,8 @@ namespace Speedloader.Tests
         {
             ChamberedAmmo gun = gunName == "Revolver" ? Host.Revolver(gunName, ".38", 6) : Host.BreakAction(gunName);
             var gunGrip = gun.GetComponentInParent<HVRGrabbable>();
-            var left = Host.Hand("LeftHand");
-            var round = Host.Round(gun.caliber);
-            Host.Grab(left, round);
+            var round = Bundle(gun.caliber);
+            var left = round.grabbable.PrimaryGrabber;
             var right = Host.Hand("RightHand", round);
             left.GrabbedTarget = gunGrip;
             Host.Frame();
