@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
-using Il2Cppnamespace = Il2Cpp;
+using Il2Cpp;
 using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppHurricaneVR.Framework.Weapons.Guns;
@@ -98,7 +98,7 @@ namespace Speedloader
                 // Обработка открепившихся патронов
                 for (int i = clip.extras.Count - 1; i >= 0; i--)
                 {
-                    Il2Cppnamespace.RevolverBullet extra = clip.extras[i];
+                    RevolverBullet extra = clip.extras[i];
                     if (extra == null)
                     {
                         clip.extras.RemoveAt(i);
@@ -158,8 +158,8 @@ namespace Speedloader
 
                     // The grabbed target may be a sub-object of the gun, so components are
                     // searched in children first, then in parents.
-                    var ammo = obj.GetComponentInChildren<Il2Cppnamespace.BreakActionAmmo>() ?? obj.GetComponentInParent<Il2Cppnamespace.BreakActionAmmo>();
-                    var bam = obj.GetComponentInChildren<Il2Cppnamespace.BreakActionManager>() ?? obj.GetComponentInParent<Il2Cppnamespace.BreakActionManager>();
+                    var ammo = obj.GetComponentInChildren<BreakActionAmmo>() ?? obj.GetComponentInParent<BreakActionAmmo>();
+                    var bam = obj.GetComponentInChildren<BreakActionManager>() ?? obj.GetComponentInParent<BreakActionManager>();
                     string name = (obj.name ?? "").ToLowerInvariant();
 
                     if (ammo != null || bam != null || name.Contains("breakaction"))
@@ -170,7 +170,7 @@ namespace Speedloader
                 }
             }
 
-            var bams = UnityEngine.Object.FindObjectsOfType<Il2Cppnamespace.BreakActionManager>();
+            var bams = UnityEngine.Object.FindObjectsOfType<BreakActionManager>();
             if (bams != null)
             {
                 foreach (var bm in bams)
@@ -204,7 +204,7 @@ namespace Speedloader
                     if (g == null || g.GrabbedTarget == null) continue;
                     var obj = g.GrabbedTarget;
 
-                    var ammo = obj.GetComponentInChildren<Il2Cppnamespace.RevolverAmmo>() ?? obj.GetComponentInParent<Il2Cppnamespace.RevolverAmmo>();
+                    var ammo = obj.GetComponentInChildren<RevolverAmmo>() ?? obj.GetComponentInParent<RevolverAmmo>();
                     var rev = obj.GetComponentInChildren<RevolverManager>() ?? obj.GetComponentInParent<RevolverManager>();
                     if (rev != null)
                     {
@@ -262,7 +262,7 @@ namespace Speedloader
         /// (case-insensitive), with 6 when that capacity is not positive. Otherwise it uses the
         /// configured count, or 6 when that is not positive.
         /// </summary>
-        internal static int DetermineTargetCount(Il2Cppnamespace.RevolverBullet bullet, out bool isSideBySide, out string reason)
+        internal static int DetermineTargetCount(RevolverBullet bullet, out bool isSideBySide, out string reason)
         {
             string cal = (bullet.caliber ?? "").ToLowerInvariant();
             string goname = (bullet.gameObject.name ?? "").ToLowerInvariant();
@@ -308,7 +308,7 @@ namespace Speedloader
                         if (g == null || g.GrabbedTarget == null) continue;
                         var obj = g.GrabbedTarget;
                         var rev = obj.GetComponentInChildren<RevolverManager>() ?? obj.GetComponentInParent<RevolverManager>();
-                        var ammo = obj.GetComponentInChildren<Il2Cppnamespace.RevolverAmmo>() ?? obj.GetComponentInParent<Il2Cppnamespace.RevolverAmmo>();
+                        var ammo = obj.GetComponentInChildren<RevolverAmmo>() ?? obj.GetComponentInParent<RevolverAmmo>();
 
                         if (rev != null && rev.revolverAmmo != null)
                         {
@@ -363,7 +363,7 @@ namespace Speedloader
         /// Turns a single picked-up round into a bundle of totalCount: the primary plus
         /// totalCount-1 inert clones parented to it. With a count of 6, five clones are made.
         /// </summary>
-        internal static void CreateClip(Il2Cppnamespace.RevolverBullet primaryBullet, int totalCount, bool isSideBySide, HVRHandGrabber grabber)
+        internal static void CreateClip(RevolverBullet primaryBullet, int totalCount, bool isSideBySide, HVRHandGrabber grabber)
         {
             // Nothing is built for a count of 0 or 1. A bullet that is already a primary, or is
             // itself a bundled extra, is never bundled again, so clips cannot nest.
@@ -375,7 +375,7 @@ namespace Speedloader
             for (int i = primaryBullet.transform.childCount - 1; i >= 0; i--)
             {
                 Transform child = primaryBullet.transform.GetChild(i);
-                if (child.name.Contains("_Clip_") || child.GetComponent<Il2Cppnamespace.RevolverBullet>() != null)
+                if (child.name.Contains("_Clip_") || child.GetComponent<RevolverBullet>() != null)
                 {
                     UnityEngine.Object.Destroy(child.gameObject);
                 }
@@ -404,7 +404,7 @@ namespace Speedloader
                 float geometricOffset = 0.022f;
 
                 // Попробуем найти любую двустволку на сцене и взять расстояние ее стволов
-                var bams = UnityEngine.Object.FindObjectsOfType<Il2Cppnamespace.BreakActionAmmo>();
+                var bams = UnityEngine.Object.FindObjectsOfType<BreakActionAmmo>();
                 if (bams != null)
                 {
                     foreach (var b in bams)
@@ -435,7 +435,7 @@ namespace Speedloader
                 float radius = isShotgun ? 0.025f : 0.0135f;
 
                 // Попробуем найти любой револьвер на сцене и вычислить радиус из его камер
-                var revolvers = UnityEngine.Object.FindObjectsOfType<Il2Cppnamespace.RevolverAmmo>();
+                var revolvers = UnityEngine.Object.FindObjectsOfType<RevolverAmmo>();
                 if (revolvers != null)
                 {
                     foreach (var r in revolvers)
@@ -491,7 +491,7 @@ namespace Speedloader
 
             Log($"[Speedloader] Формируем клип: 1 основной + {extraCount} доп. (всего ровно {totalCount} шт.) [sideBySide={isSideBySide}]");
 
-            List<Il2Cppnamespace.RevolverBullet> tempClones = new List<Il2Cppnamespace.RevolverBullet>();
+            List<RevolverBullet> tempClones = new List<RevolverBullet>();
             for (int i = 0; i < extraCount; i++)
             {
                 try
@@ -509,13 +509,13 @@ namespace Speedloader
                         // Children whose name contains "hand" in any case, or that hold an
                         // HVRHandGrabber, are dropped as well, so a bundled copy never carries a
                         // hand.
-                        if (child.name.Contains("_Clip_") || child.GetComponent<Il2Cppnamespace.RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
+                        if (child.name.Contains("_Clip_") || child.GetComponent<RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
                         {
                             UnityEngine.Object.Destroy(child.gameObject);
                         }
                     }
 
-                    var rb = clone.GetComponent<Il2Cppnamespace.RevolverBullet>();
+                    var rb = clone.GetComponent<RevolverBullet>();
                     // A clone without a RevolverBullet is discarded. tempClones can then be
                     // shorter than extraCount, and offsets are assigned in the order clones
                     // survive.
@@ -538,7 +538,7 @@ namespace Speedloader
             // Упаковываем созданные патроны: фиксируем их трансформации и заранее настраиваем физику
             for (int i = 0; i < tempClones.Count; i++)
             {
-                Il2Cppnamespace.RevolverBullet extra = tempClones[i];
+                RevolverBullet extra = tempClones[i];
                 GameObject eGo = extra.gameObject;
 
                 // Мгновенно отключаем физическое взаимодействие и изображение на магазине
@@ -576,7 +576,7 @@ namespace Speedloader
         /// collisions, every collider off. Each property is written only when it differs. Null
         /// input is ignored.
         /// </summary>
-        internal static void KeepBundledState(Il2Cppnamespace.RevolverBullet extra)
+        internal static void KeepBundledState(RevolverBullet extra)
         {
             if (extra == null) return;
 
@@ -611,7 +611,7 @@ namespace Speedloader
         /// extras into free chambers in order. Returns false only when the chamber array is null or
         /// no chamber is free. In both cases nothing is released or moved.
         /// </summary>
-        internal static bool ExecuteSpeedloaderReload(Il2Cppnamespace.RevolverAmmo revAmmo, Il2Cppnamespace.RevolverBullet clipBullet, ClipData clip)
+        internal static bool ExecuteSpeedloaderReload(RevolverAmmo revAmmo, RevolverBullet clipBullet, ClipData clip)
         {
             var chambers = revAmmo.chamberDataArray;
             if (chambers == null) return false;
@@ -644,7 +644,7 @@ namespace Speedloader
                 // emptied by hand, so the free-chamber scan below sees it as free.
                 for (int i = 0; i < chambers.Length; i++)
                 {
-                    Il2Cppnamespace.RevolverAmmo.ChamberData data = chambers[i];
+                    RevolverAmmo.ChamberData data = chambers[i];
                     if (data != null && data.isLoaded && data.isFired)
                     {
                         if (data.bullet != null)
@@ -731,7 +731,7 @@ namespace Speedloader
             }
 
             // ШАГ Г: Формируем единый список управляемых патронов: материнский + части связки
-            List<Il2Cppnamespace.RevolverBullet> allClipBullets = new List<Il2Cppnamespace.RevolverBullet>();
+            List<RevolverBullet> allClipBullets = new List<RevolverBullet>();
             // The primary comes first, so it always takes the lowest free chamber.
             if (clipBullet != null) allClipBullets.Add(clipBullet);
             if (clip?.extras != null)
@@ -821,7 +821,7 @@ namespace Speedloader
         /// Break-action counterpart of the cylinder speedloader. The steps and return rules are the
         /// same, with eject direction Vector3.back and the single-argument EjectBullets.
         /// </summary>
-        internal static bool ExecuteShotgunReload(Il2Cppnamespace.BreakActionAmmo baAmmo, Il2Cppnamespace.RevolverBullet clipShell, ClipData clip)
+        internal static bool ExecuteShotgunReload(BreakActionAmmo baAmmo, RevolverBullet clipShell, ClipData clip)
         {
             var chambers = baAmmo.chamberDataArray;
             if (chambers == null) return false;
@@ -851,7 +851,7 @@ namespace Speedloader
 
                 for (int i = 0; i < chambers.Length; i++)
                 {
-                    Il2Cppnamespace.BreakActionAmmo.ChamberData data = chambers[i];
+                    BreakActionAmmo.ChamberData data = chambers[i];
                     if (data != null && data.isLoaded && data.isFired)
                     {
                         if (data.bullet != null)
@@ -931,7 +931,7 @@ namespace Speedloader
             }
 
             // ШАГ Г: Формируем единый список управляемых гильз
-            List<Il2Cppnamespace.RevolverBullet> allClipShells = new List<Il2Cppnamespace.RevolverBullet>();
+            List<RevolverBullet> allClipShells = new List<RevolverBullet>();
             if (clipShell != null) allClipShells.Add(clipShell);
             if (clip?.extras != null)
             {
@@ -1017,7 +1017,7 @@ namespace Speedloader
         /// With 6 chambers, 2 live and 1 fired, 4 chambers are free, so 3 clones are made. Nothing
         /// is loaded when none is free.
         /// </summary>
-        internal static void ExecuteDirectPouchReloadRevolver(Il2Cppnamespace.RevolverAmmo revAmmo, Il2Cppnamespace.RevolverBullet pouchBullet)
+        internal static void ExecuteDirectPouchReloadRevolver(RevolverAmmo revAmmo, RevolverBullet pouchBullet)
         {
             var chambers = revAmmo.chamberDataArray;
             if (chambers == null) return;
@@ -1074,7 +1074,7 @@ namespace Speedloader
             }
 
             int totalToLoadCount = freeIndices.Count;
-            List<Il2Cppnamespace.RevolverBullet> injectedPool = new List<Il2Cppnamespace.RevolverBullet>() { pouchBullet };
+            List<RevolverBullet> injectedPool = new List<RevolverBullet>() { pouchBullet };
 
             // Clones start at 1 because the pouch round itself fills the first free chamber.
             for (int i = 1; i < totalToLoadCount; i++)
@@ -1088,13 +1088,13 @@ namespace Speedloader
                     {
                         Transform child = clone.transform.GetChild(c);
                         // Same child filtering as bundle clones, keyed on "_PouchFill_".
-                        if (child.name.Contains("_PouchFill_") || child.GetComponent<Il2Cppnamespace.RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
+                        if (child.name.Contains("_PouchFill_") || child.GetComponent<RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
                         {
                             UnityEngine.Object.Destroy(child.gameObject);
                         }
                     }
 
-                    var rb = clone.GetComponent<Il2Cppnamespace.RevolverBullet>();
+                    var rb = clone.GetComponent<RevolverBullet>();
                     if (rb != null)
                     {
                         injectedPool.Add(rb);
@@ -1159,7 +1159,7 @@ namespace Speedloader
         /// Break-action counterpart of the direct pouch reload. The rules are the same, with eject
         /// direction Vector3.back.
         /// </summary>
-        internal static void ExecuteDirectPouchReloadShotgun(Il2Cppnamespace.BreakActionAmmo baAmmo, Il2Cppnamespace.RevolverBullet pouchShell)
+        internal static void ExecuteDirectPouchReloadShotgun(BreakActionAmmo baAmmo, RevolverBullet pouchShell)
         {
             var chambers = baAmmo.chamberDataArray;
             if (chambers == null) return;
@@ -1214,7 +1214,7 @@ namespace Speedloader
             }
 
             int totalToLoadCount = freeIndices.Count;
-            List<Il2Cppnamespace.RevolverBullet> injectedPool = new List<Il2Cppnamespace.RevolverBullet>() { pouchShell };
+            List<RevolverBullet> injectedPool = new List<RevolverBullet>() { pouchShell };
 
             for (int i = 1; i < totalToLoadCount; i++)
             {
@@ -1226,13 +1226,13 @@ namespace Speedloader
                     for (int c = clone.transform.childCount - 1; c >= 0; c--)
                     {
                         Transform child = clone.transform.GetChild(c);
-                        if (child.name.Contains("_PouchFill_") || child.GetComponent<Il2Cppnamespace.RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
+                        if (child.name.Contains("_PouchFill_") || child.GetComponent<RevolverBullet>() != null || child.name.ToLowerInvariant().Contains("hand") || child.GetComponent<HVRHandGrabber>() != null)
                         {
                             UnityEngine.Object.Destroy(child.gameObject);
                         }
                     }
 
-                    var rb = clone.GetComponent<Il2Cppnamespace.RevolverBullet>();
+                    var rb = clone.GetComponent<RevolverBullet>();
                     if (rb != null)
                     {
                         injectedPool.Add(rb);
