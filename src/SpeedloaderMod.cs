@@ -269,8 +269,8 @@ namespace Speedloader
 
             // Shotgun detection keys on "12", "gauge" or "shell" in the calibre, or "shell" in the
             // object name, all lower-cased.
-            bool isSmallIndicators = cal.Contains("12") || cal.Contains("gauge") || cal.Contains("shell");
-            bool isShotgun = isSmallIndicators || goname.Contains("shell");
+            bool isShotgunCaliber = cal.Contains("12") || cal.Contains("gauge") || cal.Contains("shell");
+            bool isShotgun = isShotgunCaliber || goname.Contains("shell");
 
             if (isShotgun)
             {
@@ -395,8 +395,8 @@ namespace Speedloader
             // Вычисляем геометрию связки по камерам ствола
             string cal = (primaryBullet.caliber ?? "").ToLowerInvariant();
             string goname = (primaryBullet.gameObject.name ?? "").ToLowerInvariant();
-            bool isSmallIndicators = cal.Contains("12") || cal.Contains("gauge") || cal.Contains("shell");
-            bool isShotgun = isSmallIndicators || goname.Contains("shell");
+            bool isShotgunCaliber = cal.Contains("12") || cal.Contains("gauge") || cal.Contains("shell");
+            bool isShotgun = isShotgunCaliber || goname.Contains("shell");
 
             if (isSideBySide)
             {
@@ -404,10 +404,10 @@ namespace Speedloader
                 float geometricOffset = 0.022f;
 
                 // Попробуем найти любую двустволку на сцене и взять расстояние ее стволов
-                var bams = UnityEngine.Object.FindObjectsOfType<BreakActionAmmo>();
-                if (bams != null)
+                var baAmmos = UnityEngine.Object.FindObjectsOfType<BreakActionAmmo>();
+                if (baAmmos != null)
                 {
-                    foreach (var b in bams)
+                    foreach (var b in baAmmos)
                     {
                         if (b != null && b.chamberPositions != null && b.chamberPositions.Length >= 2)
                         {
