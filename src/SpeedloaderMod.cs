@@ -1073,11 +1073,10 @@ namespace Speedloader
                 pouchBullet.ammoBagMagazine.hasBeenGrabbed = true;
             }
 
-            int totalToLoadCount = freeIndices.Count;
             List<RevolverBullet> injectedPool = new List<RevolverBullet>() { pouchBullet };
 
             // Clones start at 1 because the pouch round itself fills the first free chamber.
-            for (int i = 1; i < totalToLoadCount; i++)
+            for (int i = 1; i < freeIndices.Count; i++)
             {
                 try
                 {
@@ -1213,10 +1212,9 @@ namespace Speedloader
                 pouchShell.ammoBagMagazine.hasBeenGrabbed = true;
             }
 
-            int totalToLoadCount = freeIndices.Count;
             List<RevolverBullet> injectedPool = new List<RevolverBullet>() { pouchShell };
 
-            for (int i = 1; i < totalToLoadCount; i++)
+            for (int i = 1; i < freeIndices.Count; i++)
             {
                 try
                 {
