@@ -101,7 +101,7 @@ namespace Speedloader
                 }
             }
 
-            // 1. Это связанный патрон, вошел из клипа
+            // Это связанный патрон, вошел из клипа
             if (SpeedloaderMod.ActiveClips.TryGetValue(bundledRev.GetInstanceID(), out var clip))
             {
                 bool success = SpeedloaderMod.ExecuteSpeedloaderReload(__instance, bundledRev, clip);
